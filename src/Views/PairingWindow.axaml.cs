@@ -16,7 +16,7 @@ public sealed partial class PairingWindow : Window
 
     public PairingWindow(string suggestedDeviceName)
     {
-        Icon = TrayIconImage.Create(large: true);
+        Icon = TrayIconImage.Create(paired: false);
         InitializeComponent();
         DeviceBox.Text = suggestedDeviceName;
 
