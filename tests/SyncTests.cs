@@ -1,4 +1,5 @@
 using System.Net.Http;
+using PatchVault.App;
 using PatchVault.Core.Diagnostics;
 using PatchVault.Core.Net;
 using PatchVault.Core.Platform;
@@ -13,11 +14,8 @@ public sealed class SyncTests
     public async Task SyncNow_sends_every_character_in_the_addon_file()
     {
         const string account = "syncnow@example.com";
-        var root = TestSupport.NewFolder();
-        var savedVariables = TestSupport.MakeAccount(root, "_retail_", "MAIN");
-        using var services = TestSupport.FreshServices();
-        Assert.True((await services.PairAsync(await TestSupport.IssueCodeAsync(account), "Desk PC")).Ok);
-        services.AddWowRoot(root);
+        var (services, savedVariables) = await PairedServicesAsync(account);
+        using var _ = services;
         TestSupport.WriteAddonFile(savedVariables,
             TestSupport.Character("Thrall", "Draenor", 80, "Alchemy", "Herbalism"),
             TestSupport.Character("Jaina", "Draenor", 70));
@@ -40,11 +38,8 @@ public sealed class SyncTests
     public async Task A_written_file_is_sent_without_a_click()
     {
         const string account = "watch@example.com";
-        var root = TestSupport.NewFolder();
-        var savedVariables = TestSupport.MakeAccount(root, "_retail_", "MAIN");
-        using var services = TestSupport.FreshServices();
-        await services.PairAsync(await TestSupport.IssueCodeAsync(account), "Desk PC");
-        services.AddWowRoot(root);
+        var (services, savedVariables) = await PairedServicesAsync(account);
+        using var _ = services;
 
         TestSupport.WriteAddonFile(savedVariables, TestSupport.Character("Sylvanas", "Draenor", 80));
 
@@ -149,6 +144,17 @@ public sealed class SyncTests
 
         Assert.Empty(rig.Synced);
         Assert.Contains(rig.Log.Lines, line => line.StartsWith("WARN Skipped", StringComparison.Ordinal));
+    }
+
+    /// <summary>AppServices paired with the stub server, watching one made account folder.</summary>
+    private static async Task<(AppServices Services, string SavedVariables)> PairedServicesAsync(string account)
+    {
+        var root = TestSupport.NewFolder();
+        var savedVariables = TestSupport.MakeAccount(root, "_retail_", "MAIN");
+        var services = TestSupport.FreshServices();
+        Assert.True((await services.PairAsync(await TestSupport.IssueCodeAsync(account), "Desk PC")).Ok);
+        services.AddWowRoot(root);
+        return (services, savedVariables);
     }
 
     /// <summary>An engine on its own folder, outbox and token file, the way AppServices joins them.</summary>

@@ -19,23 +19,7 @@ public sealed class SettingsStore(IFileSystem fileSystem, string? path = null, I
     /// A missing file gives the defaults. So does one that cannot be read, after a warning, so a
     /// damaged file never stops the app from starting.
     /// </summary>
-    public AppSettings Load()
-    {
-        if (!fileSystem.FileExists(Path))
-        {
-            return new AppSettings();
-        }
-
-        try
-        {
-            return JsonSerializer.Deserialize<AppSettings>(fileSystem.ReadAllText(Path), Json) ?? new AppSettings();
-        }
-        catch (Exception e) when (e is JsonException or IOException or UnauthorizedAccessException)
-        {
-            _log.Warn($"Could not read {Path}; using the default settings.", e);
-            return new AppSettings();
-        }
-    }
+    public AppSettings Load() => JsonFile.Read<AppSettings>(fileSystem, Path, _log, Json) ?? new AppSettings();
 
     public void Save(AppSettings settings) =>
         fileSystem.WriteAllText(Path, JsonSerializer.Serialize(settings, Json));

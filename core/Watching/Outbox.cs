@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 using PatchVault.Core.Diagnostics;
 using PatchVault.Core.Platform;
@@ -47,7 +46,7 @@ public sealed class Outbox
         _clock = clock;
         _path = path ?? Path.Combine(AppPaths.Root, "outbox.json");
         _log = log ?? NullLog.Instance;
-        _state = Load();
+        _state = JsonFile.Read<State>(fileSystem, _path, _log) ?? new State();
     }
 
     /// <summary>What waits, oldest first.</summary>
@@ -99,7 +98,7 @@ public sealed class Outbox
                 _state.Items.Add(item);
             }
 
-            Save();
+            JsonFile.TryWrite(_fileSystem, _path, _state, _log);
             return true;
         }
     }
@@ -115,42 +114,12 @@ public sealed class Outbox
         {
             _state.Items.RemoveAll(waiting => waiting.Fingerprint == item.Fingerprint && Key(waiting.Directory, waiting.Character) == key);
             _state.Sent[key] = item.Fingerprint;
-            Save();
+            JsonFile.TryWrite(_fileSystem, _path, _state, _log);
         }
     }
 
     private static string Key(string directory, string character) =>
         directory.TrimEnd('\\', '/').ToUpperInvariant() + "|" + character;
-
-    private State Load()
-    {
-        try
-        {
-            if (_fileSystem.FileExists(_path))
-            {
-                return JsonSerializer.Deserialize<State>(_fileSystem.ReadAllText(_path)) ?? new State();
-            }
-        }
-        catch (Exception e) when (e is JsonException or IOException or UnauthorizedAccessException)
-        {
-            _log.Warn($"Could not read {_path}; starting with an empty outbox.", e);
-        }
-
-        return new State();
-    }
-
-    private void Save()
-    {
-        try
-        {
-            _fileSystem.WriteAllText(_path, JsonSerializer.Serialize(_state));
-        }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
-        {
-            // The queue still holds in memory; only a restart before the next save would lose it.
-            _log.Warn($"Could not save {_path}.", e);
-        }
-    }
 
     private sealed class State
     {

@@ -221,9 +221,9 @@ public sealed class SyncEngine : IDisposable
                 {
                     _lastSyncUtc = _clock.UtcNow;
                     _lastError = null;
+                    _log.Info($"Sent {item.Character}.");
                 }
 
-                _log.Info(sent ? $"Sent {item.Character}." : $"The service refused {item.Character}: {outcome.Error}");
                 CharacterSynced?.Invoke(new CharacterSync(
                     item.Character, sent ? CharacterSyncOutcome.Sent : CharacterSyncOutcome.Failed, item.Professions, outcome.Error));
             }

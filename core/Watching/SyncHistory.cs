@@ -1,4 +1,3 @@
-using System.Text.Json;
 using PatchVault.Core.Diagnostics;
 using PatchVault.Core.Platform;
 
@@ -48,7 +47,7 @@ public sealed class SyncHistory
         _clock = clock;
         _path = path ?? Path.Combine(AppPaths.Root, "history.json");
         _log = log ?? NullLog.Instance;
-        _entries = Load().ToDictionary(entry => entry.Character);
+        _entries = (JsonFile.Read<List<CharacterHistoryEntry>>(fileSystem, _path, _log) ?? []).ToDictionary(entry => entry.Character);
     }
 
     /// <summary>
@@ -74,14 +73,7 @@ public sealed class SyncHistory
                 entry.LastSentUnix = now;
             }
 
-            try
-            {
-                _fileSystem.WriteAllText(_path, JsonSerializer.Serialize(_entries.Values));
-            }
-            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
-            {
-                _log.Warn($"Could not save {_path}.", e);
-            }
+            JsonFile.TryWrite(_fileSystem, _path, _entries.Values, _log);
         }
     }
 
@@ -92,22 +84,5 @@ public sealed class SyncHistory
         {
             return _entries.Values.OrderByDescending(entry => entry.UpdatedUnix).ToList();
         }
-    }
-
-    private List<CharacterHistoryEntry> Load()
-    {
-        try
-        {
-            if (_fileSystem.FileExists(_path))
-            {
-                return JsonSerializer.Deserialize<List<CharacterHistoryEntry>>(_fileSystem.ReadAllText(_path)) ?? [];
-            }
-        }
-        catch (Exception e) when (e is JsonException or IOException or UnauthorizedAccessException)
-        {
-            _log.Warn($"Could not read {_path}; the history starts empty.", e);
-        }
-
-        return [];
     }
 }
