@@ -117,7 +117,7 @@ public sealed class SyncEngine : IDisposable
     public void Rebuild() => Start(_directories);
 
     /// <summary>Sends what waits, when paired. A failure is kept in <see cref="SyncStatus.LastError"/>.</summary>
-    public async Task PumpAsync() => await TryPumpAsync().ConfigureAwait(false);
+    public Task PumpAsync() => TryPumpAsync();
 
     /// <summary>Rescans, then sends; faults when the service cannot be reached.</summary>
     public async Task SyncNowAsync()
@@ -132,12 +132,16 @@ public sealed class SyncEngine : IDisposable
     private FileSystemWatcher Watch(string directory)
     {
         var watcher = new FileSystemWatcher(directory, _options.FileName);
-        watcher.Changed += (_, _) => _debounce.Change(_options.Debounce, Timeout.InfiniteTimeSpan);
-        watcher.Created += (_, _) => _debounce.Change(_options.Debounce, Timeout.InfiniteTimeSpan);
-        watcher.Renamed += (_, _) => _debounce.Change(_options.Debounce, Timeout.InfiniteTimeSpan);
+        watcher.Changed += OnFileEvent;
+        watcher.Created += OnFileEvent;
+        watcher.Renamed += OnFileEvent;
         watcher.EnableRaisingEvents = true;
         return watcher;
     }
+
+    /// <summary>Each event of a burst pushes the scan back, so it runs once the writing stops.</summary>
+    private void OnFileEvent(object sender, FileSystemEventArgs e) =>
+        _debounce.Change(_options.Debounce, Timeout.InfiniteTimeSpan);
 
     private void OnQuiet()
     {
