@@ -130,7 +130,7 @@ public sealed partial class MainWindow : Window
 
     private void RefreshCharacters()
     {
-        var rows = new System.Collections.Generic.List<CharacterRow>();
+        var rows = new List<CharacterRow>();
         foreach (var character in _services.History.Characters())
         {
             rows.Add(new CharacterRow
@@ -173,7 +173,7 @@ public sealed partial class MainWindow : Window
 
     private void RefreshFolders(WowSearchResult installs)
     {
-        var rows = new System.Collections.Generic.List<FolderRow>();
+        var rows = new List<FolderRow>();
         foreach (var folder in installs.Accounts)
         {
             rows.Add(new FolderRow { Title = folder.Label, Path = folder.SavedVariablesDirectory });
@@ -272,7 +272,7 @@ public sealed partial class MainWindow : Window
         {
             // This lets the folder open before anything has been logged. It does nothing if the
             // folder already exists.
-            System.IO.Directory.CreateDirectory(_services.Log.Directory);
+            Directory.CreateDirectory(_services.Log.Directory);
             // UseShellExecute makes the shell open the folder instead of trying to run the path as
             // a program.
             var psi = new System.Diagnostics.ProcessStartInfo(_services.Log.Directory) { UseShellExecute = true };
@@ -280,7 +280,7 @@ public sealed partial class MainWindow : Window
             // Dispose.
             System.Diagnostics.Process.Start(psi)?.Dispose();
         }
-        catch (Exception ex) when (ex is System.IO.IOException or System.ComponentModel.Win32Exception or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is IOException or System.ComponentModel.Win32Exception or UnauthorizedAccessException)
         {
             _services.Log.Warn("Could not open the log folder.", ex);
             Notice("The log folder is at " + _services.Log.Directory);

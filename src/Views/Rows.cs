@@ -3,7 +3,7 @@ namespace PatchVault.App.Views
     public sealed class CharacterRow
     {
         public required string Name { get; init; }
-        public string Detail { get; init; } = System.String.Empty;
+        public string Detail { get; init; } = string.Empty;
         public required string When { get; init; }
         public required string State { get; init; }
         /// <summary>
