@@ -29,8 +29,8 @@ public static class TrayIconImage
     /// <summary>Builds the icon: dark marks on a gold field when paired, dimmed when not.</summary>
     public static WindowIcon Create(bool paired)
     {
-        var gold = paired ? Color.FromRgb(0xC9, 0xA2, 0x4A) : Color.FromRgb(0x7B, 0x75, 0x6C);
-        var plate = Color.FromRgb(0x0D, 0x0C, 0x0B);
+        var field = paired ? Color.FromRgb(0xC9, 0xA2, 0x4A) : Color.FromRgb(0x7B, 0x75, 0x6C);
+        var mark = Color.FromRgb(0x0D, 0x0C, 0x0B);
 
         var bitmap = new WriteableBitmap(new PixelSize(Size, Size), new Vector(96, 96),
             PixelFormat.Bgra8888, AlphaFormat.Opaque);
@@ -46,7 +46,7 @@ public static class TrayIconImage
                 {
                     // Opaque dark marks on an opaque field: a straight copy, no
                     // premultiplication, so both colors arrive exactly as written.
-                    var c = InShape(x, y) ? plate : gold;
+                    var c = InShape(x, y) ? mark : field;
                     row[x * 4] = c.B;
                     row[x * 4 + 1] = c.G;
                     row[x * 4 + 2] = c.R;
